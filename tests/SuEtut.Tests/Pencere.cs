@@ -32,15 +32,15 @@ internal sealed class Pencere : IDisposable
         Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
 
-    // kok: a folder of an earlier window, to start again on its local folder.
+    // kok: a folder prepared beforehand or left by an earlier window, whose local folder is used.
     public Pencere(bool girisGerekmez, bool ozSinama = false, string? web = null, string? kok = null)
     {
         Kok = kok ?? Path.Combine(Path.GetTempPath(), "suetut-sinama-" + Guid.NewGuid().ToString("N"));
         Yerel = Path.Combine(Kok, "SuEtut");
         Veri = Path.Combine(Kok, "veri");
         Directory.CreateDirectory(Yerel);
-        if (kok is null)
-            File.WriteAllText(Path.Combine(Yerel, "ayarlar.json"), Json.Serialize(new { veriKlasoru = Veri }));
+        string ayarlar = Path.Combine(Yerel, "ayarlar.json");
+        if (!File.Exists(ayarlar)) File.WriteAllText(ayarlar, Json.Serialize(new { veriKlasoru = Veri }));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Kok);
         int port = Interlocked.Increment(ref _port);
         Environment.SetEnvironmentVariable("WEBVIEW2_PORT", port.ToString());
