@@ -36,7 +36,6 @@ public sealed class AnaPencere : Form
         base.OnLoad(e);
         string yerelKlasor = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SuEtut");
-        Directory.CreateDirectory(yerelKlasor);
         var ortam = await CoreWebView2Environment.CreateAsync(null, Path.Combine(yerelKlasor, "WebView2"));
         await _gorunum.EnsureCoreWebView2Async(ortam);
         CoreWebView2 cekirdek = _gorunum.CoreWebView2;

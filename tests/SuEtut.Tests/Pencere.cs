@@ -46,7 +46,7 @@ internal sealed class Pencere : IDisposable
         Environment.SetEnvironmentVariable("WEBVIEW2_PORT", port.ToString());
         Adres = "http://127.0.0.1:" + port;
 
-        // All windows share one UI thread, as Mono's WinForms posts to the first one it saw.
+        // All windows share one UI thread: Mono's WinForms synchronization context posts to the first one.
         Arayuz.Invoke(new Action(() =>
         {
             Ana = new AnaPencere(ozSinama, web) { GirisGerekmez = girisGerekmez };

@@ -64,9 +64,9 @@ public class UcTestleri
     public async Task DisaAktarim_VePdf_DosyalarYerinde()
     {
         using var p = new Pencere(girisGerekmez: true);
-        dynamic d = await p.JsonIste("PUT", "/api/dosya?ad=a/b.csv", "x;y");
+        dynamic d = Pencere.Json.DeserializeObject((await p.Iste("PUT", "/api/dosya?ad=a/b.csv", "x;y")).Metin);
         Assert.Equal(Path.Combine(p.Veri, "disa-aktarim", "a_b.csv"), d["yol"]);
-        Assert.Equal("\"x;y\"", File.ReadAllText(d["yol"]));
+        Assert.Equal("x;y", File.ReadAllText(d["yol"]));
 
         dynamic pdf = await p.JsonIste("POST", "/api/pdf?ad=rapor");
         string yol = pdf["yol"];
