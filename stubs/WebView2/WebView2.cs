@@ -266,11 +266,11 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public CoreWebView2 CoreWebView2 { get; private set; }
 
-        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        // The environment only holds the user data folder here, so one is not made when none is given.
+        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
-            if (CoreWebView2 != null) return;
-            if (environment == null) environment = await CoreWebView2Environment.CreateAsync();
-            CoreWebView2 = new CoreWebView2 { Shown = a => _address.Text = a };
+            if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2 { Shown = a => _address.Text = a };
+            return Task.CompletedTask;
         }
 
         protected override void Dispose(bool disposing)
