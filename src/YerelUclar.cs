@@ -89,11 +89,11 @@ internal sealed class YerelUclar
 
     private async Task<CoreWebView2WebResourceResponse> YanitlaAsync(CoreWebView2WebResourceRequest istek)
     {
-        Uri k = new Uri(istek.Uri);
+        Uri adres = new Uri(istek.Uri);
         // AbsolutePath arrives percent-encoded; the prefix tests below and the ".." test in Dosya
         // see the decoded text.
-        string yol = Uri.UnescapeDataString(k.AbsolutePath);
-        Dictionary<string, string> sorgu = SorguCoz(k.Query);
+        string yol = Uri.UnescapeDataString(adres.AbsolutePath);
+        Dictionary<string, string> sorgu = SorguCoz(adres.Query);
 
         // Giriş uçları önce ve her zaman eşik kontrolünden önce yanıtlanır.
         if (yol.StartsWith("/api/oturum/"))
@@ -197,9 +197,9 @@ internal sealed class YerelUclar
             using var govde = new MemoryStream();
             istek.Content.CopyTo(govde);
             giden.Content = new ByteArrayContent(govde.ToArray());
-            string dl = istek.Headers.Contains("Content-Type")
+            string govdeTuru = istek.Headers.Contains("Content-Type")
                 ? istek.Headers.GetHeader("Content-Type") : "application/json";
-            giden.Content.Headers.TryAddWithoutValidation("Content-Type", dl);
+            giden.Content.Headers.TryAddWithoutValidation("Content-Type", govdeTuru);
         }
 
         HttpResponseMessage cevap;
@@ -214,7 +214,7 @@ internal sealed class YerelUclar
             return Json(502, new { hata = "Veri kaynağına ulaşılamadı: " + ex.Message });
         }
 
-        byte[] govde2 = yontem == "HEAD" ? Array.Empty<byte>() : await cevap.Content.ReadAsByteArrayAsync();
+        byte[] yanitGovdesi = yontem == "HEAD" ? Array.Empty<byte>() : await cevap.Content.ReadAsByteArrayAsync();
         string tur = cevap.Content.Headers.ContentType?.ToString() ?? "application/octet-stream";
 
         // Boyut ve aralık Chromium'a açıkça verilir.
@@ -223,15 +223,15 @@ internal sealed class YerelUclar
         if (cevap.Content.Headers.ContentRange is not null)
             ek.Append("\r\nContent-Range: " + cevap.Content.Headers.ContentRange);
         // A HEAD answer has an empty body, so the remote size travels in X-Icerik-Boyu.
-        if (yontem == "HEAD" && cevap.Content.Headers.ContentLength is long boy2)
-            ek.Append("\r\nX-Icerik-Boyu: " + boy2);
+        if (yontem == "HEAD" && cevap.Content.Headers.ContentLength is long boy)
+            ek.Append("\r\nX-Icerik-Boyu: " + boy);
 
         int durum = (int)cevap.StatusCode;
         // Yalnız başarılı ya da kesin sonuçlar önbelleğe alınır; geçici hatalar alınmaz.
         if (onbellekli && (durum == 200 || durum == 206 || durum == 403 || durum == 404))
         {
             // Body first, metadata second; the metadata file marks a complete entry.
-            File.WriteAllBytes(govdeYol, govde2);
+            File.WriteAllBytes(govdeYol, yanitGovdesi);
             File.WriteAllText(ustYol, _json.Serialize(new
             {
                 durum = durum,
@@ -240,7 +240,7 @@ internal sealed class YerelUclar
             }));
         }
 
-        return Yanit(durum, govde2, tur, ek.ToString());
+        return Yanit(durum, yanitGovdesi, tur, ek.ToString());
     }
 
     // -- Oturum uçları: /api/oturum/<ad> ---------------------------------------
@@ -337,12 +337,12 @@ internal sealed class YerelUclar
     }
 
     // Yanıttaki belirteç arayüze gönderilmez.
-    private static Dictionary<string, object?> Temizle(Dictionary<string, object?> j)
+    private static Dictionary<string, object?> Temizle(Dictionary<string, object?> yanit)
     {
         // A copy is changed, so the dictionary returned by _lisans keeps its token.
-        var k = new Dictionary<string, object?>(j);
-        k.Remove("belirtec");
-        return k;
+        var kopya = new Dictionary<string, object?>(yanit);
+        kopya.Remove("belirtec");
+        return kopya;
     }
 
     // -- Uygulamaya özel uçlar: /api/<ad> --------------------------------------
@@ -641,11 +641,11 @@ internal sealed class YerelUclar
         return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-", "").ToLowerInvariant();
     }
 
-    private static long KlasorBoyutu(string k)
+    private static long KlasorBoyutu(string klasor)
     {
-        if (!Directory.Exists(k)) return 0;
+        if (!Directory.Exists(klasor)) return 0;
         // Subfolders are not counted.
-        return Directory.GetFiles(k).Sum(f => new FileInfo(f).Length);
+        return Directory.GetFiles(klasor).Sum(f => new FileInfo(f).Length);
     }
 
     private string? AyarOku()
