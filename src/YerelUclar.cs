@@ -112,7 +112,7 @@ internal sealed class YerelUclar
         // Only the exact path "/veri" is the proxy; a missing "u" gives null, which VekilAsync
         // answers with 403.
         if (yol == "/veri")
-            return await VekilAsync(istek, sorgu.TryGetValue("u", out string j) ? j : null);
+            return await VekilAsync(istek, Deger(sorgu, "u"));
 
         // "/api/" is 5 characters, so "/api/proje" gives "proje"; "/api/oturum/" paths have
         // already returned above.
@@ -268,8 +268,8 @@ internal sealed class YerelUclar
                         string sifre = Convert.ToString(
                             govde.TryGetValue("sifre", out var sv) ? sv : "")!;
                         // Only a JSON boolean true counts; the string "true" is read as false.
-                        bool hatirla = govde.TryGetValue("hatirla", out var hv) && hv is bool b1 && b1;
-                        bool otomatik = govde.TryGetValue("otomatik", out var ov) && ov is bool b2 && b2;
+                        bool hatirla = govde.TryGetValue("hatirla", out var hv) && hv is true;
+                        bool otomatik = govde.TryGetValue("otomatik", out var ov) && ov is true;
                         // Parola boş gelirse aynı kullanıcı için kayıtlı parola kullanılır.
                         if (sifre.Length == 0)
                         {
