@@ -122,7 +122,7 @@ internal sealed class YerelUclar
         return Dosya(yol == "/" ? "/index.html" : yol);
     }
 
-    // -- Uygulamanın kendi dosyaları (wwwroot'tan) ----------------------------
+    // -- Uygulamanın kendi dosyaları (web klasöründen) --------------------------
 
     private CoreWebView2WebResourceResponse Dosya(string yol)
     {
